@@ -67,12 +67,12 @@ namespace FenbeNia {
         }
 
         /// <summary>
-        /// Adds a backslash before the prefix test, so "C:\Exports2" is not treated as inside
-        /// "C:\Exports". The match ignores case.
+        /// Adds the directory separator before the prefix test, so "C:\Exports2" is not treated as
+        /// inside "C:\Exports". The match ignores case.
         /// </summary>
         static bool Within(string path, string root) {
             return path.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + @"\", StringComparison.OrdinalIgnoreCase);
+                path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         // Regular local files and directories selected by the operator are coherent. Unexpected or
@@ -104,7 +104,7 @@ namespace FenbeNia {
                 s.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || s.TrimEnd(' ', '.') != s ||
                 Regex.IsMatch(s, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\.|$)", RegexOptions.IgnoreCase)))
                 throw new IOException("Invalid recovery path.");
-            string full = Full(Path.Combine(root, relative.Replace('/', '\\')));
+            string full = Full(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             if (!Within(full, Full(root))) throw new IOException("Recovery path outside destination.");
             return full;
         }
