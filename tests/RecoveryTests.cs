@@ -96,6 +96,7 @@ namespace FenbeNia.Tests {
             Assert.Equal(Recovery.HashFile(Path.Combine(backup, "FenbeNia transfer.json")), receipt["transferSha256"]);
             Assert.Equal(File.ReadAllText(Path.Combine(backup, "manifest.sha256")), Recovery.HashFile(Path.Combine(backup, "manifest.json")));
         }
+
         [Fact]
         public void SnapshotRefusesParentInsideSourceMissingSourceAndNothingEligible() {
             string jobs = Folder("Jobs"), parent = Folder("out"), missing = Path.Combine(work, "Missing");
