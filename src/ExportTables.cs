@@ -152,7 +152,7 @@ namespace FenbeNia {
                             // A sheet needs a header plus at least one data row to become a table.
                             if (rows.Count >= 2) tables.Add(new Table { path = sheetPath, sha256 = digest, rows = rows });
                             else gaps.Add(sheetPath + " · empty worksheet");
-                        } catch (InvalidDataException ex) { gaps.Add(sheetPath + " · " + ex.Message); }
+                        } catch (Exception ex) when (ex is InvalidDataException || ex is XmlException) { gaps.Add(sheetPath + " · " + ex.Message); }
                     }
                 } finally { dataBudget -= (before - overhead); }
             }

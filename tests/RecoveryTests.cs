@@ -132,7 +132,7 @@ namespace FenbeNia.Tests {
             Put(Path.Combine(jobs, "header.csv"), "a,b\n");
             Put(Path.Combine(jobs, "nested.json"), "[{\"a\":{\"b\":1}}]");
             Put(Path.Combine(jobs, "groups.json"), "{\"clients\":[{\"n\":\"A\"}],\"meta\":{\"v\":1}}");
-            Xlsx(Path.Combine(jobs, "book.xlsx"), "Old", "hidden", "<row><c r=\"A1\"><v>1</v></c></row>",
+            Xlsx(Path.Combine(jobs, "book.xlsx"), "Old", "hidden", "<row><c r=\"A1\"><v>1</v></c></row>", "Bad", "", "<row>",
                 "Dates", "", "<row><c r=\"A1\" t=\"inlineStr\"><is><t>d</t></is></c></row><row><c r=\"A2\" s=\"1\"><v>45000</v></c></row>");
             Zip(Path.Combine(jobs, "export.zip"), "readme.txt", "x", "passwords/list.csv", "a\n1\n");
 
@@ -140,15 +140,17 @@ namespace FenbeNia.Tests {
 
             var transfer = Json(Path.Combine(backup, "FenbeNia transfer.json"));
             Assert.Equal(new[] { "01-Jobs/groups.json!/clients" }, ((object[])transfer["tables"]).Cast<Dictionary<string, object>>().Select(t => t["path"]));
+            var gaps = ((object[])transfer["gaps"]).Cast<string>().ToArray();
+            Assert.StartsWith("01-Jobs/book.xlsx!/Bad · ", gaps[1]);
             Assert.Equal(new[] {
-                "01-Jobs/book.xlsx!/Old · worksheet requires separate review",
+                "01-Jobs/book.xlsx!/Old · worksheet requires separate review", gaps[1],
                 "01-Jobs/book.xlsx!/Dates · Formatted number or date; export displayed values as CSV.",
                 "01-Jobs/export.zip!/readme.txt · archive only",
                 "01-Jobs/export.zip!/passwords/list.csv · archive only",
                 "01-Jobs/groups.json!/meta · expected a table of up to 2,000 rows",
                 "01-Jobs/header.csv · empty table",
                 "01-Jobs/nested.json · nested records require mapping",
-                "01-Jobs/ragged.csv · unable to parse table" }, ((object[])transfer["gaps"]).Cast<string>());
+                "01-Jobs/ragged.csv · unable to parse table" }, gaps);
         }
 
         /// <summary>A snapshot of a folder Site holding sub/plan.csv, dated 2021, and an empty folder Drafts.</summary>
