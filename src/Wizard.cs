@@ -32,9 +32,10 @@ namespace FenbeNia {
     /// </summary>
     private bool working;
     /// <summary>
-    /// The constructor ends by drawing the home page.
+    /// The constructor ends by drawing the home page. Controls that a page clears from the panel are
+    /// disposed, with a heading's own font.
     /// </summary>
-    public Wizard(){Text="FenbeNia | Company setup";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Font=new Font("Segoe UI",10);Size=new Size(710,670);MinimumSize=new Size(650,600);StartPosition=FormStartPosition.CenterScreen;var title=new Label{Dock=DockStyle.Top,Height=66,BackColor=Color.FromArgb(23,43,42),ForeColor=Color.White,Font=new Font("Segoe UI Semibold",18),Padding=new Padding(24,11,0,0),Text="FenbeNia"};body.Dock=DockStyle.Fill;body.FlowDirection=FlowDirection.TopDown;body.WrapContents=false;body.AutoScroll=true;body.Padding=new Padding(24,16,16,12);Controls.Add(body);Controls.Add(title);FormClosing+=(s,e)=>{if(working)e.Cancel=true;};Home();}
+    public Wizard(){Text="FenbeNia | Company setup";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Font=new Font("Segoe UI",10);Size=new Size(710,670);MinimumSize=new Size(650,600);StartPosition=FormStartPosition.CenterScreen;var title=new Label{Dock=DockStyle.Top,Height=66,BackColor=Color.FromArgb(23,43,42),ForeColor=Color.White,Font=new Font("Segoe UI Semibold",18),Padding=new Padding(24,11,0,0),Text="FenbeNia"};body.Dock=DockStyle.Fill;body.FlowDirection=FlowDirection.TopDown;body.WrapContents=false;body.AutoScroll=true;body.Padding=new Padding(24,16,16,12);body.ControlRemoved+=(s,e)=>{if(e.Control is Label&&e.Control.Font!=Font)e.Control.Font.Dispose();e.Control.Dispose();};Controls.Add(body);Controls.Add(title);FormClosing+=(s,e)=>{if(working)e.Cancel=true;};Home();}
     /// <summary>
     /// A maximum width of 565 with a maximum height of 0 makes the label wrap at that width and
     /// grow downward.
